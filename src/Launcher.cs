@@ -84,7 +84,7 @@ static class Launcher
             // the fresh copy replaces the one that was running, then
             // starts that one again. This copy keeps its name, so it can always
             // be deleted again and the shortcut never breaks.
-            string fresh = Process.GetCurrentProcess().MainModule.FileName;
+            string fresh = Assembly.GetEntryAssembly().Location;
             string old = args[rv + 1];
             bool done = false;
             // Up to 60 tries at 250 ms gives the old process about 15 seconds to exit and release
@@ -134,7 +134,7 @@ static class Launcher
 
         form = new Form();
         form.Text = AppName;
-        try { form.Icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName); } catch (Exception) { }
+        try { form.Icon = Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location); } catch (Exception) { }
         form.ClientSize = new Size(460, 110);
         form.FormBorderStyle = FormBorderStyle.FixedDialog;
         form.MaximizeBox = false;
@@ -367,7 +367,7 @@ static class Launcher
         string result = null;
         Form f = new Form();
         f.Text = "TS Online Zero - Install";
-        try { f.Icon = Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName); } catch (Exception) { }
+        try { f.Icon = Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location); } catch (Exception) { }
         f.ClientSize = new Size(520, 168);
         f.FormBorderStyle = FormBorderStyle.FixedDialog;
         f.MaximizeBox = false; f.MinimizeBox = false;
@@ -442,7 +442,7 @@ static class Launcher
     /// </summary>
     static bool ResolveInstall()
     {
-        string me = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        string me = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         // Either marker file or the data folder marks this directory as an install, so a launcher
         // started from there never asks for a folder and never writes the path note.
         inPlace = File.Exists(Path.Combine(me, "launcher_config.txt")) || Directory.Exists(Path.Combine(me, "TSZero_Data"));
@@ -512,7 +512,7 @@ static class Launcher
     /// <summary>downloads manifest + missing files; returns an error text or null on success</summary>
     static string Work()
     {
-        string self = Process.GetCurrentProcess().MainModule.FileName;
+        string self = Assembly.GetEntryAssembly().Location;
         string selfDir = Path.GetDirectoryName(self);
         Directory.CreateDirectory(installDir);
 
@@ -633,7 +633,7 @@ static class Launcher
                     }
                     else
                     {
-                        string fresh = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "TS Online Zero.new.exe");
+                        string fresh = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "TS Online Zero.new.exe");
                         File.WriteAllBytes(fresh, b);
                         Log("newer launcher downloaded, handing over");
                         // The log is closed before the handover so the new process can open the
@@ -642,9 +642,9 @@ static class Launcher
                         // The quiet and no-start flags are passed on so the replacement copy
                         // behaves like this run; the full path is quoted because the file name
                         // contains spaces.
-                        Process.Start(new ProcessStartInfo(fresh, "-replace \"" + Process.GetCurrentProcess().MainModule.FileName + "\"" + (quiet ? " -check" : noStart ? " -nostart" : ""))
+                        Process.Start(new ProcessStartInfo(fresh, "-replace \"" + Assembly.GetEntryAssembly().Location + "\"" + (quiet ? " -check" : noStart ? " -nostart" : ""))
                         {
-                            WorkingDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName),
+                            WorkingDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location),
                             UseShellExecute = false
                         });
                         // Set before returning so Finish neither starts the game nor closes the
