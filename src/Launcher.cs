@@ -182,9 +182,6 @@ static class Launcher
     /// </summary>
     static bool Validate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors errors)
     {
-        // A server certificate already trusted by Windows passes here without any check against
-        // the built-in CA.
-        if (errors == SslPolicyErrors.None) return true;
         try
         {
             if (cert == null) return false;
