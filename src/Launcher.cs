@@ -630,7 +630,7 @@ static class Launcher
                     }
                     else
                     {
-                        string fresh = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "TS Online Zero.new.exe");
+                        string fresh = Path.Combine(selfDir, "TS Online Zero.new.exe");
                         File.WriteAllBytes(fresh, b);
                         Log("newer launcher downloaded, handing over");
                         // The log is closed before the handover so the new process can open the
@@ -639,9 +639,9 @@ static class Launcher
                         // The quiet and no-start flags are passed on so the replacement copy
                         // behaves like this run; the full path is quoted because the file name
                         // contains spaces.
-                        Process.Start(new ProcessStartInfo(fresh, "-replace \"" + Assembly.GetEntryAssembly().Location + "\"" + (quiet ? " -check" : noStart ? " -nostart" : ""))
+                        Process.Start(new ProcessStartInfo(fresh, "-replace \"" + self + "\"" + (quiet ? " -check" : noStart ? " -nostart" : ""))
                         {
-                            WorkingDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location),
+                            WorkingDirectory = selfDir,
                             UseShellExecute = false
                         });
                         // Set before returning so Finish neither starts the game nor closes the

@@ -13,7 +13,7 @@ public class SelfTests
             s.Serve();
             string exe = s.InDir("TS Online Zero.exe");
             File.Copy(Setup.Launcher, exe);
-            Assert.Equal(0, s.Run("-check -home \"" + s.Home + "\"", exe));
+            Assert.Equal(0, s.Run("-check " + s.HomeArgs, exe));
             Assert.Equal("level one", File.ReadAllText(s.InDir("Data/level.txt")));
             Assert.False(Directory.Exists(Path.Combine(s.Home, "TS Online Zero")));
         }
@@ -31,7 +31,7 @@ public class SelfTests
             s.Serve(Path.Combine(s.Root, "newer.exe"));
             string exe = s.InDir("TS Online Zero.exe");
             if (inPlace) File.Copy(Setup.Launcher, exe);
-            Assert.Equal(0, inPlace ? s.Run("-check -home \"" + s.Home + "\"", exe) : s.Check());
+            Assert.Equal(0, inPlace ? s.Run("-check " + s.HomeArgs, exe) : s.Check());
             Assert.True(Setup.WaitFor(() => File.Exists(s.InDir("logs/launcher.log")) && s.Log.Contains("up to date")
                 && !File.Exists(s.InDir("TS Online Zero.new.exe")) && File.ReadAllBytes(exe).SequenceEqual(newer)), "no update");
             Assert.Contains(inPlace ? "handing over" : "launcher file updated", s.Log);

@@ -25,7 +25,8 @@ sealed class Setup : IDisposable
     public string Out { get { return Path.Combine(Root, "out"); } }
     public string Dir { get { return Path.Combine(Root, "inst"); } }
     public string Home { get { return Path.Combine(Root, "home"); } }
-    public string DirArgs { get { return "-dir \"" + Dir + "\" -home \"" + Home + "\""; } }
+    public string HomeArgs { get { return "-home \"" + Home + "\""; } }
+    public string DirArgs { get { return "-dir \"" + Dir + "\" " + HomeArgs; } }
     public string Log { get { return File.ReadAllText(InDir("logs/launcher.log")); } }
 
     public Setup()

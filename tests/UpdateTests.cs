@@ -29,7 +29,8 @@ public class UpdateTests
             Assert.Equal(0, s.Run(switches + s.DirArgs));
             Assert.Equal("level one", File.ReadAllText(s.InDir("Data/level.txt")));
             Assert.Equal(started, s.Log.Contains("game started"));
-            Assert.Equal(started, started ? Setup.WaitFor(() => File.Exists(s.InDir("game_ran.txt"))) : File.Exists(s.InDir("game_ran.txt")));
+            if (started) Assert.True(Setup.WaitFor(() => File.Exists(s.InDir("game_ran.txt"))));
+            else Assert.False(File.Exists(s.InDir("game_ran.txt")));
         }
     }
 
@@ -108,7 +109,7 @@ public class UpdateTests
             Assert.Equal(0, s.Check());
             Assert.Equal(s.Dir, File.ReadAllText(Path.Combine(s.Home, "TS Online Zero", "install_path.txt")));
             File.Delete(s.InDir("Data/level.txt"));
-            Assert.Equal(0, s.Run("-check -home \"" + s.Home + "\""));
+            Assert.Equal(0, s.Run("-check " + s.HomeArgs));
             Assert.Equal("level one", File.ReadAllText(s.InDir("Data/level.txt")));
         }
     }
