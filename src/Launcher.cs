@@ -702,6 +702,9 @@ static class Launcher
 
     static void Finish(string error)
     {
+        // The last download still starts thread pool work for a moment. Under Mono, a process that
+        // ends just then waits 5 to 60 s for that worker (and once aborted, exit code 134); this pause lets it settle.
+        Thread.Sleep(200);
         if (handedOver) return; // the replacement copy reports and starts
 
         if (error == null && !noStart)
